@@ -1,0 +1,108 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using Xunit;
+
+namespace GreenToolbox.Tests
+{
+    public class BuildTests : Pictures
+    {
+        private PdfDocument Read(string path)
+        {
+            return PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        }
+
+        // 页面上那张图的 JPG 原始字节
+        private static PdfDictionary ImageOf(PdfPage page)
+        {
+            var xobjects = page.Resources.Elements.GetDictionary("/XObject");
+            foreach (var key in xobjects.Elements.Keys)
+                return (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xobjects.Elements[key]).Value;
+            return null;
+        }
+
+        [Fact]
+        public void PictureSizedPagesKeepOrderAndCarryTitleAndCreator()
+        {
+            string outPath = Path.Combine(Dir, "相册.pdf");
+            var files = new List<string> { Pic("a.png", 800, 600), Pic("b.jpg", 200, 400) };
+
+            Assert.Equal(2, ImgToPdfForm.Build(files, outPath, 1, 10, true));
+
+            var doc = Read(outPath);
+            Assert.Equal(2, doc.PageCount);
+            Assert.Equal(600, doc.Pages[0].Width.Point, 1);
+            Assert.Equal(450, doc.Pages[0].Height.Point, 1);
+            Assert.Equal(150, doc.Pages[1].Width.Point, 1);
+            Assert.Equal(300, doc.Pages[1].Height.Point, 1);
+            Assert.Equal("/DCTDecode", ImageOf(doc.Pages[0]).Elements.GetName("/Filter"));
+            Assert.Equal("相册", doc.Info.Title);
+            Assert.Equal("绿色工具箱", doc.Info.Creator);
+        }
+
+        [Theory]
+        [InlineData(true, 3000, 750)]
+        [InlineData(false, 4000, 1000)]
+        public void ShrinkBringsTheLongerSideDownTo3000(bool shrink, int w, int h)
+        {
+            string outPath = Path.Combine(Dir, "big.pdf");
+            ImgToPdfForm.Build(new List<string> { Pic("big.png", 4000, 1000) }, outPath, 1, 0, shrink);
+
+            var img = ImageOf(Read(outPath).Pages[0]);
+            Assert.Equal(w, img.Elements.GetInteger("/Width"));
+            Assert.Equal(h, img.Elements.GetInteger("/Height"));
+        }
+
+        // 在 SOI 后插入最小的 Intel 字节序 EXIF，只含方向标 0x0112
+        private static void SetOrientation(string jpg, byte orientation)
+        {
+            byte[] data = File.ReadAllBytes(jpg);
+            byte[] app1 =
+            {
+                0xFF, 0xE1, 0x00, 0x22, (byte)'E', (byte)'x', (byte)'i', (byte)'f', 0, 0,
+                (byte)'I', (byte)'I', 0x2A, 0x00, 0x08, 0x00, 0x00, 0x00,
+                0x01, 0x00,
+                0x12, 0x01, 0x03, 0x00, 0x01, 0x00, 0x00, 0x00, orientation, 0x00, 0x00, 0x00,
+                0x00, 0x00, 0x00, 0x00
+            };
+            using (var fs = File.Create(jpg))
+            {
+                fs.Write(data, 0, 2);
+                fs.Write(app1, 0, app1.Length);
+                fs.Write(data, 2, data.Length - 2);
+            }
+        }
+
+        [Theory]
+        [InlineData(3, 40, 20, 30, 10)]
+        [InlineData(6, 20, 40, 10, 10)]
+        [InlineData(8, 20, 40, 10, 30)]
+        public void ExifOrientationIsTurnedUpright(byte orientation, int w, int h, int redX, int redY)
+        {
+            string jpg = Pic("phone.jpg", 40, 20);
+            SetOrientation(jpg, orientation);
+            string outPath = Path.Combine(Dir, "phone.pdf");
+            ImgToPdfForm.Build(new List<string> { jpg }, outPath, 1, 0, true);
+
+            var page = Read(outPath).Pages[0];
+            using (var ms = new MemoryStream(ImageOf(page).Stream.Value))
+            using (var bmp = new Bitmap(ms))
+            {
+                Assert.Equal(w, bmp.Width);
+                Assert.Equal(h, bmp.Height);
+                Color c = bmp.GetPixel(redX, redY);
+                Assert.True(c.R > 200 && c.B < 80, "红色那半边不在预期位置：" + c);
+            }
+        }
+
+        [Fact]
+        public void NaturalNameComparerSortsLikePeopleRead()
+        {
+            var names = new List<string> { "x/img10.png", "IMG2.png", "a01.png", "z/a1.png", "b.png", "Img1.png" };
+            names.Sort(new NaturalNameComparer());
+            Assert.Equal(new[] { "z/a1.png", "a01.png", "b.png", "Img1.png", "IMG2.png", "x/img10.png" }, names);
+        }
+    }
+}
