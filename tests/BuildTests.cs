@@ -9,12 +9,12 @@ namespace GreenToolbox.Tests
 {
     public class BuildTests : Pictures
     {
-        private PdfDocument Read(string path)
+        private static PdfDocument Read(string path)
         {
             return PdfReader.Open(path, PdfDocumentOpenMode.Import);
         }
 
-        // 页面上那张图的 JPG 原始字节
+        // 页面上那张图（图像 XObject）
         private static PdfDictionary ImageOf(PdfPage page)
         {
             var xobjects = page.Resources.Elements.GetDictionary("/XObject");

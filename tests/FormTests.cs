@@ -27,6 +27,9 @@ namespace GreenToolbox.Tests
         public override void Dispose()
         {
             form.Dispose();
+            // 字体等 GDI+ 对象在这里收尾，不让终结器线程和界面线程同时调 libgdiplus
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             base.Dispose();
         }
 
