@@ -1,26 +1,20 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
+using PdfSharp.Pdf.Advanced;
 using Xunit;
 
 namespace GreenToolbox.Tests
 {
     public class BuildTests : Pictures
     {
-        private static PdfDocument Read(string path)
-        {
-            return PdfReader.Open(path, PdfDocumentOpenMode.Import);
-        }
-
         // 页面上那张图（图像 XObject）
         private static PdfDictionary ImageOf(PdfPage page)
         {
             var xobjects = page.Resources.Elements.GetDictionary("/XObject");
-            foreach (var key in xobjects.Elements.Keys)
-                return (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xobjects.Elements[key]).Value;
-            return null;
+            return (PdfDictionary)((PdfReference)xobjects.Elements.Values.First()).Value;
         }
 
         [Fact]

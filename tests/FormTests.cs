@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
-using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace GreenToolbox.Tests
@@ -143,8 +142,9 @@ namespace GreenToolbox.Tests
             try
             {
                 Directory.CreateDirectory(Path.Combine(home, "子"));
+                string pic = Pic("x.png", 4, 3);
                 foreach (var n in new[] { "p10.png", "p2.png", "子/p1.png" })
-                    File.Copy(Pic("x.png", 4, 3), Path.Combine(home, n), true);
+                    File.Copy(pic, Path.Combine(home, n), true);
                 File.WriteAllText(Path.Combine(home, "p3.txt"), "x");
                 ClickWithDialog("整个文件夹", d =>
                 {
@@ -268,7 +268,7 @@ namespace GreenToolbox.Tests
 
             Assert.StartsWith("完成：共 2 页，文件 ", Status);
             Assert.EndsWith(" → " + outPath, Status);
-            var doc = PdfReader.Open(outPath, PdfDocumentOpenMode.Import);
+            var doc = Read(outPath);
             double mg = marginMm * 72 / 25.4;
             for (int i = 0; i < 2; i++)
             {

@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +39,12 @@ namespace GreenToolbox.Tests
                 bmp.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : ImageFormat.Png);
             }
             return path;
+        }
+
+        // 读回生成的 PDF
+        protected static PdfDocument Read(string path)
+        {
+            return PdfReader.Open(path, PdfDocumentOpenMode.Import);
         }
 
         public virtual void Dispose()
