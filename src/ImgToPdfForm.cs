@@ -539,7 +539,20 @@ namespace GreenToolbox
                 EncoderParameters ep = new EncoderParameters(1);
                 ep.Param[0] = new EncoderParameter(Encoder.Quality, 90L);
                 // Every source format, PNG and GIF included, ends up as JPEG at quality 90 before
-                // it goes into the PDF.
+                // it goes into the PDF. JPEG has no alpha, so transparent areas are laid on white.
+                if (Image.IsAlphaPixelFormat(img.PixelFormat) || (img.Flags & (int)ImageFlags.HasAlpha) != 0)
+                {
+                    using (var flat = new Bitmap(img.Width, img.Height))
+                    {
+                        using (Graphics g = Graphics.FromImage(flat))
+                        {
+                            g.Clear(Color.White);
+                            g.DrawImage(img, 0, 0, img.Width, img.Height);
+                        }
+                        flat.Save(outPath, JpegCodec != null ? JpegCodec : null, ep);
+                    }
+                    return;
+                }
                 img.Save(outPath, JpegCodec != null ? JpegCodec : null, ep);
             }
         }

@@ -91,6 +91,46 @@ namespace GreenToolbox.Tests
             }
         }
 
+        [Theory]
+        [InlineData("logo.png")]
+        [InlineData("logo.gif")]
+        public void TransparentAreasComeOutWhite(string name)
+        {
+            string path = Path.Combine(Dir, name);
+            if (name.EndsWith(".gif"))
+            {
+                // 1×1 的 GIF，唯一的像素用透明色（调色板第 2 项，黑色）
+                File.WriteAllBytes(path, new byte[]
+                {
+                    (byte)'G', (byte)'I', (byte)'F', (byte)'8', (byte)'9', (byte)'a', 1, 0, 1, 0, 0x80, 0, 0,
+                    0xFF, 0, 0, 0, 0, 0,
+                    0x21, 0xF9, 4, 1, 0, 0, 1, 0,
+                    0x2C, 0, 0, 0, 0, 1, 0, 1, 0, 0,
+                    2, 2, 0x4C, 0x01, 0, 0x3B
+                });
+            }
+            else
+            {
+                // 左半红，右半透明
+                using (var bmp = new Bitmap(40, 20))
+                {
+                    using (Graphics g = Graphics.FromImage(bmp))
+                        g.FillRectangle(Brushes.Red, 0, 0, 20, 20);
+                    bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                }
+            }
+            string outPath = Path.Combine(Dir, "logo.pdf");
+            ImgToPdfForm.Build(new List<string> { path }, outPath, 1, 0, true);
+
+            using (var ms = new MemoryStream(ImageOf(Read(outPath).Pages[0]).Stream.Value))
+            using (var bmp = new Bitmap(ms))
+            {
+                Color c = bmp.GetPixel(bmp.Width - 1, bmp.Height - 1);
+                Assert.True(c.R > 200 && c.G > 200 && c.B > 200, "透明处不是白色：" + c);
+                if (bmp.Width > 1) Assert.True(bmp.GetPixel(0, 0).G < 80, "红色那半边没画上");
+            }
+        }
+
         [Fact]
         public void NaturalNameComparerSortsLikePeopleRead()
         {
