@@ -549,11 +549,11 @@ namespace GreenToolbox
                             g.Clear(Color.White);
                             g.DrawImage(img, 0, 0, img.Width, img.Height);
                         }
-                        flat.Save(outPath, JpegCodec != null ? JpegCodec : null, ep);
+                        flat.Save(outPath, JpegCodec, ep);
                     }
                     return;
                 }
-                img.Save(outPath, JpegCodec != null ? JpegCodec : null, ep);
+                img.Save(outPath, JpegCodec, ep);
             }
         }
 
