@@ -17,6 +17,12 @@ namespace GreenToolbox.Tests
             return (PdfDictionary)((PdfReference)xobjects.Elements.Values.First()).Value;
         }
 
+        // 解出 PDF 第一页里嵌的 JPG
+        private static Bitmap FirstPagePicture(string pdf)
+        {
+            return new Bitmap(new MemoryStream(ImageOf(Read(pdf).Pages[0]).Stream.Value));
+        }
+
         [Fact]
         public void PictureSizedPagesKeepOrderAndCarryTitleAndCreator()
         {
@@ -80,9 +86,7 @@ namespace GreenToolbox.Tests
             string outPath = Path.Combine(Dir, "phone.pdf");
             ImgToPdfForm.Build(new List<string> { jpg }, outPath, 1, 0, true);
 
-            var page = Read(outPath).Pages[0];
-            using (var ms = new MemoryStream(ImageOf(page).Stream.Value))
-            using (var bmp = new Bitmap(ms))
+            using (var bmp = FirstPagePicture(outPath))
             {
                 Assert.Equal(w, bmp.Width);
                 Assert.Equal(h, bmp.Height);
@@ -112,18 +116,12 @@ namespace GreenToolbox.Tests
             else
             {
                 // 左半红，右半透明
-                using (var bmp = new Bitmap(40, 20))
-                {
-                    using (Graphics g = Graphics.FromImage(bmp))
-                        g.FillRectangle(Brushes.Red, 0, 0, 20, 20);
-                    bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-                }
+                Pic(name, 40, 20, Color.Transparent);
             }
             string outPath = Path.Combine(Dir, "logo.pdf");
             ImgToPdfForm.Build(new List<string> { path }, outPath, 1, 0, true);
 
-            using (var ms = new MemoryStream(ImageOf(Read(outPath).Pages[0]).Stream.Value))
-            using (var bmp = new Bitmap(ms))
+            using (var bmp = FirstPagePicture(outPath))
             {
                 Color c = bmp.GetPixel(bmp.Width - 1, bmp.Height - 1);
                 Assert.True(c.R > 200 && c.G > 200 && c.B > 200, "透明处不是白色：" + c);

@@ -23,9 +23,9 @@ namespace GreenToolbox.Tests
         }
 
         /// <summary>
-        /// 左半红、右半蓝的图片，按扩展名存 PNG 或 JPG。
+        /// 左半红、右半蓝（或给定颜色）的图片，按扩展名存 PNG 或 JPG。
         /// </summary>
-        protected string Pic(string name, int w, int h)
+        protected string Pic(string name, int w, int h, Color? right = null)
         {
             string path = Path.Combine(Dir, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -33,7 +33,7 @@ namespace GreenToolbox.Tests
             {
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
-                    g.Clear(Color.Blue);
+                    g.Clear(right ?? Color.Blue);
                     g.FillRectangle(Brushes.Red, 0, 0, w / 2, h);
                 }
                 bmp.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : ImageFormat.Png);
